@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.IO;
 using System.Media;
 using System.Runtime.InteropServices;
 using System.Windows;
@@ -112,10 +113,8 @@ public sealed class RecordingSession : IDisposable
             try
             {
                 var uvPath = UvInstaller.GetUvPath();
-                var ramble  = Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                    "Ramble");
-                var pythonScript = Path.Combine(ramble, "whisper_ctranslate2.py");
+                // The installer runs this script, so it is written to disk before setup starts.
+                var pythonScript = WhisperEngine.ExtractEmbeddedScript();
                 Log.Info("Init", "RecordingSession.Initialize start; pythonScript=" + pythonScript + "; uvPath=" + uvPath);
 
                 var installer = new DependencyInstaller(null, pythonScript, uvPath);
@@ -161,7 +160,7 @@ public sealed class RecordingSession : IDisposable
                         await Application.Current.Dispatcher.InvokeAsync(() => setupWindow?.AllowClose());
                         // This throw lands in the catch below, so _whisper stays null and Start
                         // keeps refusing to record.
-                        throw new Exception("Setup failed — see ~\\.ramble\\setup-error.log for details.");
+                        throw new Exception($"Setup failed — see {Log.Path} for details.");
                     }
                 }
 
@@ -237,7 +236,7 @@ public sealed class RecordingSession : IDisposable
 
         // A placeholder row is written first so that per-segment saves have a recording id to
         // attach to.
-        _recordingId = _db.SaveRecording(DateTime.UtcNow, 0, 0, "[Recording in progress...]");
+        _recordingId = _db.SaveRecording(DateTime.UtcNow, 0, 0, "[Recording in progress...]", null);
 
         // Set before starting capture, because the callback discards every chunk until the state
         // is Recording.
@@ -489,7 +488,7 @@ public sealed class RecordingSession : IDisposable
                 // Save intermediate segment for crash recovery
                 _ = Task.Run(() =>
                 {
-                    try { _db.SaveSegment(_recordingId, idx, text); }
+                    try { _db.SaveSegment(_recordingId, idx, text, null); }
                     catch (Exception ex) { Console.WriteLine($"WARNING: Failed to save chunk {idx} to DB: {ex.Message}"); }
                 });
 

@@ -54,15 +54,15 @@ public sealed class WhisperEngine : IDisposable
     /// </summary>
     public async Task EnsureModelLoadedAsync()
     {
-        // This check isn't locked; two concurrent callers can both start a load and spawn two
-        // processes.
+        // LoadModelAsync lets one load run at a time; a caller that comes during a load waits for
+        // it and then finds the model loaded.
         if (!_isModelLoaded)
         {
             await LoadModelAsync();
         }
     }
 
-    private static string ExtractEmbeddedScript()
+    internal static string ExtractEmbeddedScript()
     {
         var scriptPath = Path.Combine(ScriptDir, "whisper_ctranslate2.py");
         
@@ -87,6 +87,13 @@ public sealed class WhisperEngine : IDisposable
     }
 
     private async Task LoadModelAsync()
+    {
+        await _loadLock.WaitAsync();
+        try { await LoadModelLockedAsync(); }
+        finally { _loadLock.Release(); }
+    }
+
+    private async Task LoadModelLockedAsync()
     {
         if (_isModelLoaded) return;
 
@@ -250,6 +257,8 @@ public sealed class WhisperEngine : IDisposable
 
     // Serialises access to the Python process
     private readonly SemaphoreSlim _pythonLock = new(1, 1);
+    // Serialises model loads, so concurrent callers never start a second Python process
+    private readonly SemaphoreSlim _loadLock = new(1, 1);
 
     public void Dispose()
     {
@@ -265,8 +274,11 @@ public sealed class WhisperEngine : IDisposable
             }
             catch { }
             _pythonProcess.Dispose();
+            // A second Dispose (Quit, then App.OnExit) must not touch the disposed process.
+            _pythonProcess = null;
         }
         
         _pythonLock.Dispose();
+        _loadLock.Dispose();
     }
 }
