@@ -25,6 +25,10 @@ internal static class TestHome
         Directory.CreateDirectory(LocalAppData);
         Environment.SetEnvironmentVariable("HOME", Root);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", LocalAppData);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+        {
+            try { Directory.Delete(Root, recursive: true); } catch { }
+        };
     }
 
     /// <summary>Removes downloaded models and the uv cache between tests.</summary>
