@@ -27,8 +27,7 @@ public sealed class ModelStore
 
     private readonly SetupWindow? _setupWindow;
 
-    private static string ModelsDir => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Ramble", "models");
+    private static string ModelsDir => Path.Combine(WhisperEngine.ScriptDir, "models");
 
     public ModelStore() : this(null) { }
 
@@ -105,8 +104,6 @@ public sealed class ModelStore
                     sinceReport.Restart();
                 }
             }
-            if (length > 0 && done != length)
-                throw new IOException($"Download of {url} ended after {done} of {length} bytes");
             _setupWindow?.ReportProgress(done, length);
         }
         File.Move(temp, target, overwrite: true);

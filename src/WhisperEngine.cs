@@ -12,7 +12,7 @@ namespace Ramble;
 /// </summary>
 public sealed class WhisperEngine : IDisposable
 {
-    private static readonly string ScriptDir = Path.Combine(
+    internal static readonly string ScriptDir = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "Ramble");
 

@@ -29,7 +29,9 @@ def add_cuda_dll_dirs():
             spec = importlib.util.find_spec(package)
         except ModuleNotFoundError:
             continue
-        for root in (spec.submodule_search_locations or []) if spec else []:
+        if spec is None:
+            continue
+        for root in spec.submodule_search_locations or []:
             bin_dir = os.path.join(root, "bin")
             if os.path.isdir(bin_dir):
                 os.add_dll_directory(bin_dir)
