@@ -21,6 +21,7 @@ public sealed class AudioCapture : IDisposable
     private System.Threading.Timer? _releaseTimer;
     private DateTime _lastUse;
     private bool _isArmed;
+    private readonly object _armLock = new(); // Start and the release timer arm or disarm one at a time
 
     public AudioCapture()
     {
@@ -44,12 +45,15 @@ public sealed class AudioCapture : IDisposable
     /// </summary>
     public void Start(System.Action<float[]> callback)
     {
-        _callback = callback;
-        _lastUse = DateTime.UtcNow;
-        if (!_isArmed)
+        lock (_armLock)
         {
-            _waveIn.StartRecording();
-            _isArmed = true;
+            _callback = callback;
+            _lastUse = DateTime.UtcNow;
+            if (!_isArmed)
+            {
+                _waveIn.StartRecording();
+                _isArmed = true;
+            }
         }
     }
 
@@ -64,32 +68,35 @@ public sealed class AudioCapture : IDisposable
     }
 
     /// <summary>
-    /// Runs on a thread-pool thread, and reads _callback and _isArmed without a lock.
+    /// Runs on a thread-pool thread, under the same lock as Start.
     /// </summary>
     private void CheckRelease(object? state)
     {
-        if (_callback != null) return; // still in use
+        lock (_armLock)
+        {
+            if (_callback != null) return; // still in use
 
-        // Any status other than Online, including Unknown, is treated as running on battery.
-        var isOnBattery = SystemInformation.PowerStatus.PowerLineStatus != PowerLineStatus.Online;
-        if (!isOnBattery)
-        {
-            // On AC power: keep microphone armed
-            if (!_isArmed)
+            // Any status other than Online, including Unknown, is treated as running on battery.
+            var isOnBattery = SystemInformation.PowerStatus.PowerLineStatus != PowerLineStatus.Online;
+            if (!isOnBattery)
             {
-                _waveIn.StartRecording();
-                _isArmed = true;
+                // On AC power: keep microphone armed
+                if (!_isArmed)
+                {
+                    _waveIn.StartRecording();
+                    _isArmed = true;
+                }
             }
-        }
-        else
-        {
-            // On battery: release after BATTERY_RELEASE_MINUTES
-            var idleMinutes = (DateTime.UtcNow - _lastUse).TotalMinutes;
-            if (idleMinutes >= BATTERY_RELEASE_MINUTES && _isArmed)
+            else
             {
-                _waveIn.StopRecording();
-                _isArmed = false;
-                Console.WriteLine($"[Battery] Released microphone after {BATTERY_RELEASE_MINUTES}min idle");
+                // On battery: release after BATTERY_RELEASE_MINUTES
+                var idleMinutes = (DateTime.UtcNow - _lastUse).TotalMinutes;
+                if (idleMinutes >= BATTERY_RELEASE_MINUTES && _isArmed)
+                {
+                    _waveIn.StopRecording();
+                    _isArmed = false;
+                    Console.WriteLine($"[Battery] Released microphone after {BATTERY_RELEASE_MINUTES}min idle");
+                }
             }
         }
     }

@@ -32,8 +32,8 @@ public static class HotkeyManager
     [DllImport("kernel32.dll")] private static extern uint GetCurrentThreadId();
 
     [StructLayout(LayoutKind.Sequential)]
-    private struct MSG { public IntPtr hwnd; public IntPtr wParam; public IntPtr lParam;
-                         public uint message; public uint time; public int x; public int y; }
+    private struct MSG { public IntPtr hwnd; public uint message; public IntPtr wParam;
+                         public IntPtr lParam; public uint time; public int x; public int y; }
 
     public static void Install(Action callback)
     {
@@ -41,6 +41,7 @@ public static class HotkeyManager
         _uiDispatcher = System.Windows.Threading.Dispatcher.CurrentDispatcher;
 
         var ready = new ManualResetEventSlim(false);
+        var hookError = 0;
         // A low-level hook needs a thread with a message loop; this dedicated thread keeps key
         // handling independent of a busy UI thread.
         var t = new Thread(() =>
@@ -50,6 +51,8 @@ public static class HotkeyManager
             // while native code still calls it.
             _proc = HookProc;
             _hook = SetWindowsHookEx(WH_KEYBOARD_LL, _proc, IntPtr.Zero, 0);
+            // The last error belongs to this thread, so it is read here.
+            hookError = Marshal.GetLastWin32Error();
             ready.Set();
             if (_hook == IntPtr.Zero) return;
 
@@ -67,7 +70,7 @@ public static class HotkeyManager
         ready.Wait(2000);
         if (_hook == IntPtr.Zero)
             throw new InvalidOperationException(
-                $"SetWindowsHookEx failed (error {Marshal.GetLastWin32Error()})");
+                $"SetWindowsHookEx failed (error {hookError})");
     }
 
     public static void Uninstall()

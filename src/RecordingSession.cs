@@ -77,6 +77,7 @@ public sealed class RecordingSession : IDisposable
     /// Counts in-flight transcriptions; when it returns to zero the last task sets _allDone.
     /// </summary>
     private int _pendingCount;
+    private readonly object _pendingLock = new(); // keeps each count change and its event change together
     private int _chunkIdx;          // only VAD thread writes
     private long _recordingId;
     private ManualResetEventSlim? _allDone;
@@ -340,11 +341,14 @@ public sealed class RecordingSession : IDisposable
             Console.WriteLine("  " + text);
             
             // The clipboard must be set on the UI (STA) thread; pasting waits for that, because
-            // Ctrl+V reads the clipboard.
-            await Application.Current.Dispatcher.InvokeAsync(() => Clipboard.SetText(text));
+            // Ctrl+V reads the clipboard. While another process holds the clipboard nothing is
+            // pasted; the text stays in the history.
+            var copied = true;
+            try { await Application.Current.Dispatcher.InvokeAsync(() => Clipboard.SetText(text)); }
+            catch (ExternalException ex) { copied = false; Log.Error("Session", "Clipboard.SetText failed", ex); }
             _overlay.HideOverlay();
             PlayDone();
-            PasteText();
+            if (copied) PasteText();
         }
         else
         {
@@ -466,10 +470,13 @@ public sealed class RecordingSession : IDisposable
         // Indices are zero-based and follow dispatch order, which is the order FinishAsync uses to
         // join the results.
         int idx = Interlocked.Increment(ref _chunkIdx) - 1;
-        Interlocked.Increment(ref _pendingCount);
-        // Reset after the increment; the task's finally sets the event again only when the pending
-        // count drops to zero.
-        _allDone?.Reset();
+        // Under _pendingLock, so a task that has just brought the count to zero cannot set the
+        // event after this reset; the task's finally sets it again when the count drops to zero.
+        lock (_pendingLock)
+        {
+            Interlocked.Increment(ref _pendingCount);
+            _allDone?.Reset();
+        }
 
         var speechSecs = audio.Length / (double)SR;
         Console.WriteLine($"  → dispatched chunk {idx} ({speechSecs:F1}s speech)");
@@ -507,8 +514,9 @@ public sealed class RecordingSession : IDisposable
             {
                 // Runs even when transcription throws; otherwise FinishAsync would wait the full
                 // 120 s.
-                if (Interlocked.Decrement(ref _pendingCount) == 0)
-                    _allDone?.Set();
+                lock (_pendingLock)
+                    if (Interlocked.Decrement(ref _pendingCount) == 0)
+                        _allDone?.Set();
             }
         });
     }

@@ -122,16 +122,28 @@ public sealed class WhisperEngine : IDisposable
         _pythonProcess = new Process { StartInfo = startInfo };
         _pythonProcess.Start();
         
-        // Wait for model to load (Python writes "READY" to stderr when done)
-        var stderrLine = await _pythonProcess.StandardError.ReadLineAsync();
-        // Any first stderr line other than exactly "READY", including null when the process exits
-        // early, counts as failure and throws. The process is left running and referenced.
+        // Wait for model to load (Python writes "READY" to stderr when done). Lines before it, such
+        // as uv's or Python's own notices, are kept for the error report.
+        string? stderrLine;
+        string? lastLine = null;
+        var earlierLines = new System.Text.StringBuilder();
+        while ((stderrLine = await _pythonProcess.StandardError.ReadLineAsync()) is not null and not "READY")
+        {
+            earlierLines.AppendLine(stderrLine);
+            lastLine = stderrLine;
+        }
+        // stderr ending without "READY" means the process is exiting: the load fails and throws,
+        // and the process is released.
         if (stderrLine != "READY")
         {
-            var allErrors = await _pythonProcess.StandardError.ReadToEndAsync();
-            Log.Error("Whisper", $"Python failed to initialize. First line: '{stderrLine}'. Stderr: {allErrors}");
-            ModelStatusChanged?.Invoke($"Model load failed: {stderrLine}");
-            throw new Exception($"Python process failed to initialize: {stderrLine}\n{allErrors}");
+            var allErrors = earlierLines + await _pythonProcess.StandardError.ReadToEndAsync();
+            if (!_pythonProcess.WaitForExit(2000))
+                _pythonProcess.Kill(entireProcessTree: true);
+            _pythonProcess.Dispose();
+            _pythonProcess = null;
+            Log.Error("Whisper", $"Python failed to initialize. Last line: '{lastLine}'. Stderr: {allErrors}");
+            ModelStatusChanged?.Invoke($"Model load failed: {lastLine}");
+            throw new Exception($"Python process failed to initialize: {lastLine}\n{allErrors}");
         }
 
         _isModelLoaded = true;
@@ -151,8 +163,9 @@ public sealed class WhisperEngine : IDisposable
         ModelStatusChanged?.Invoke("Offloading model from memory...");
         
         // Stdin is closed first so the script can end its read loop and exit by itself; Kill is
-        // only used if it is still running after two seconds.
-        if (_pythonProcess != null && !_pythonProcess.HasExited)
+        // only used if it is still running after two seconds. A process that has already exited
+        // is released too.
+        if (_pythonProcess != null)
         {
             try
             {
@@ -192,8 +205,10 @@ public sealed class WhisperEngine : IDisposable
         
         if (idleTime.TotalMinutes >= IDLE_TIMEOUT_MINUTES)
         {
+            // A transcription holding the process keeps it; the next tick checks again.
+            if (!_pythonLock.Wait(0)) return;
             Console.WriteLine($"[Model] Idle for {idleTime.TotalMinutes:F1} minutes - unloading...");
-            UnloadModel();
+            try { UnloadModel(); } finally { _pythonLock.Release(); }
         }
         else
         {
@@ -208,18 +223,19 @@ public sealed class WhisperEngine : IDisposable
 
     private async Task<string> TranscribeWithPythonAsync(float[] audio)
     {
-        // This load happens outside _pythonLock, so the idle timer could unload between here and
-        // the write below.
-        if (!_isModelLoaded)
-        {
-            await LoadModelAsync();
-        }
-
         await _pythonLock.WaitAsync();
         try
         {
-            // Set before the round trip, so a transcription that runs longer than the timeout
-            // could be unloaded while in progress.
+            // Checked under _pythonLock, so the idle timer cannot unload between here and the
+            // write below. A process that has exited since it loaded is released and started again.
+            if (_pythonProcess?.HasExited == true)
+                UnloadModel();
+            if (!_isModelLoaded)
+            {
+                await LoadModelAsync();
+            }
+
+            // Set before the round trip; the idle timer does not unload while this holds the lock.
             _lastUsed = DateTime.UtcNow; // Reset idle timer
             
             var stdin = _pythonProcess!.StandardInput.BaseStream;
@@ -264,7 +280,7 @@ public sealed class WhisperEngine : IDisposable
     {
         _idleTimer?.Dispose();
         
-        if (_pythonProcess != null && !_pythonProcess.HasExited)
+        if (_pythonProcess != null)
         {
             try
             {

@@ -54,7 +54,7 @@ def main():
     parser.add_argument("--model", required=True, metavar="DIR", help="CTranslate2 model folder")
     args = parser.parse_args()
 
-    # WhisperEngine reads only the first stderr line and never drains the pipe afterwards, so
+    # WhisperEngine stops reading stderr at READY and never drains the pipe afterwards, so
     # everything the libraries print goes to the null device and READY goes through a copy.
     status = os.fdopen(os.dup(2), "w")
     os.dup2(os.open(os.devnull, os.O_WRONLY), 2)

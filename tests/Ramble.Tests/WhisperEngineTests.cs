@@ -43,6 +43,20 @@ public class WhisperEngineTests
     }
 
     [Fact]
+    public async Task ANoticeOnStderrBeforeReadyDoesNotStopTheLoad()
+    {
+        // Python prints "Invalid -W option ignored" on stderr at startup, before the script runs.
+        Environment.SetEnvironmentVariable("PYTHONWARNINGS", "bogus");
+        try
+        {
+            using var engine = new WhisperEngine(ModelDir());
+            await engine.EnsureModelLoadedAsync().WaitAsync(TimeSpan.FromSeconds(60));
+            Assert.Equal("", await engine.TranscribeAsync(new float[16000]));
+        }
+        finally { Environment.SetEnvironmentVariable("PYTHONWARNINGS", null); }
+    }
+
+    [Fact]
     public async Task AMissingModelFailsTheLoad()
     {
         using var engine = new WhisperEngine(Path.Combine(TestHome.Root, "no-such-model"));
