@@ -102,9 +102,9 @@ public partial class SetupWindow : Window
             }
 
             var mb    = bytesDownloaded / 1_048_576.0;
-            var total_mb = expected / 1_048_576.0;
+            var totalMb = expected / 1_048_576.0;
             StatusLabel.Text = expected > 0
-                ? $"{mb:F0} MB  /  {total_mb:F0} MB"
+                ? $"{mb:F0} MB  /  {totalMb:F0} MB"
                 : $"{mb:F0} MB downloaded…";
 
             var now  = Stopwatch.GetTimestamp();

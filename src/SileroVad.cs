@@ -58,20 +58,20 @@ public sealed class SileroVad : IDisposable
             new[] { 1, Chunk + 64 });
         var sr = new DenseTensor<long>(new[] { 16_000L },
             new[] { 1 });
-        var st2 = new DenseTensor<float>(_state,
+        var stateTensor = new DenseTensor<float>(_state,
             new[] { 2, 1, 128 });
 
         var inputs = new List<NamedOnnxValue>
         {
             NamedOnnxValue.CreateFromTensor("input", t),
             NamedOnnxValue.CreateFromTensor("sr",    sr),
-            NamedOnnxValue.CreateFromTensor("state", st2),
+            NamedOnnxValue.CreateFromTensor("state", stateTensor),
         };
 
         using var results = _sess.Run(inputs);
         var prob = results.First(r => r.Name == "output").AsTensor<float>()[0, 0];
-        var newSt = results.First(r => r.Name == "stateN").AsTensor<float>().ToArray();
-        newSt.CopyTo(_state, 0);
+        var newState = results.First(r => r.Name == "stateN").AsTensor<float>().ToArray();
+        newState.CopyTo(_state, 0);
 
         // Save the tail of this call's input as context for the next call; this must happen after
         // the input was built from the old context.
