@@ -91,7 +91,7 @@ public static class HotkeyManager
             // The first field of KBDLLHOOKSTRUCT is vkCode.
             int vk = Marshal.ReadInt32(lParam);
 
-            if ((int)wParam == WM_KEYDOWN)
+            if (wParam == WM_KEYDOWN)
             {
                 // Only right Ctrl is tracked; left Ctrl has a different virtual-key code and never
                 // starts a tap.
@@ -110,7 +110,7 @@ public static class HotkeyManager
                     _comboFired = true;
                 }
             }
-            else if ((int)wParam == WM_KEYUP && vk == VK_RCONTROL)
+            else if (wParam == WM_KEYUP && vk == VK_RCONTROL)
             {
                 // With a 300 ms limit, holding the key for 0.5 s counts as a hold rather than a
                 // tap, and any other key pressed meanwhile cancels the tap.

@@ -13,8 +13,8 @@ public sealed class RecordingSession : IDisposable
     /// <summary>
     /// Silero VAD frames are 512 samples at 16 kHz, so each window covers 32 ms of audio.
     /// </summary>
-    private const int SR = 16000;
-    private const int VAD_CHUNK = 512;
+    private const int SR = AudioCapture.SampleRate;
+    private const int VAD_CHUNK = SileroVad.Chunk;
     /// <summary>
     /// Finished segments accumulate in pendAudio and are only sent for transcription once at least
     /// 10 s has built up, so short utterances are batched together.
@@ -499,7 +499,7 @@ public sealed class RecordingSession : IDisposable
                     catch (Exception ex) { Console.WriteLine($"WARNING: Failed to save chunk {idx} to DB: {ex.Message}"); }
                 });
 
-                var line = $"[chunk {idx} | {audio.Length / (double)SR:F1}s audio | {procMs:F0}ms proc] {(string.IsNullOrEmpty(text) ? "(silence)" : text)}";
+                var line = $"[chunk {idx} | {speechSecs:F1}s audio | {procMs:F0}ms proc] {(string.IsNullOrEmpty(text) ? "(silence)" : text)}";
                 File.AppendAllText(
                     Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".ramble", "perf.log"),
                     line + "\n");
